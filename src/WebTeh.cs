@@ -649,7 +649,7 @@ namespace CalvoTia.WebTeh
             output.AddAttribute("id",TejName);
             output.AddAttribute("width",PropWidth.ToString());
             output.AddAttribute("height",PropHeight.ToString());
-            output.AddAttribute("tabindent",PropTabIndex.ToString());
+            output.AddAttribute("tabindex",PropTabIndex.ToString());
 
             string style="";
             if (PropPosition!="")
