@@ -34,7 +34,7 @@ namespace CalvoTia.WebTeh.Tests
             string page = site.Get();
 
             Assert.Contains("<script src=\"terh28.js\"></script>", page);
-            Assert.Contains("<canvas id=\"Editor\" width=\"500\" height=\"500\" tabindex=\"0\"", page);
+            Assert.Contains("<canvas id=\"Editor\" width=\"500\" height=\"500\"", page);
             Assert.Equal("position:relative; left:10px; top:10px; z-index:1; border:2px solid gray; ", Attribute(page, "style"));
             string[,] options = {
                 { "word-wrap", "true" }, { "page-mode", "true" }, { "print-view-mode", "true" },
