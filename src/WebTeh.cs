@@ -693,8 +693,7 @@ namespace CalvoTia.WebTeh
 
         internal string dq(string text)
         {
-            char Quote='"';
-            return Quote.ToString()+text+Quote.ToString();
+            return "\""+text+"\"";
         }
         internal string sq(string text)
         {
